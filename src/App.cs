@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace JalvoDex
+{
+    public partial class App : Application
+    {
+    }
+}
