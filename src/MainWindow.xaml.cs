@@ -620,7 +620,7 @@ namespace JalvoDex
 
                     try
                     {
-                        Directory.Delete(appPath, true);
+                        File.Delete(appPath);
                     }
                     catch (Exception ex)
                     {
