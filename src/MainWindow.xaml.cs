@@ -117,7 +117,7 @@ namespace JalvoDex
                     }
                     ProcessStartInfo playerStartInfo = new ProcessStartInfo(pathToExe);
                     playerStartInfo.ArgumentList.Add("-a");
-                    playerStartInfo.ArgumentList.Add("http://www.gameportal.example/Login/Negotiate.ashx");
+                    playerStartInfo.ArgumentList.Add("https://www.gameportal.example/Login/Negotiate.ashx");
                     playerStartInfo.ArgumentList.Add("-j");
                     playerStartInfo.ArgumentList.Add(arguments["placelauncherurl"]);
                     playerStartInfo.ArgumentList.Add("-t");
@@ -229,7 +229,15 @@ namespace JalvoDex
             });
 
             string currentEldatroClientVersion = File.ReadAllText(versionFile);
-            string response = await httpClient.GetStringAsync("https://www.gameportal.example/setup/client-version");
+            string response;
+            try
+            {
+                response = await httpClient.GetStringAsync("https://www.gameportal.example/setup/client-version");
+            }
+            catch (Exception)
+            {
+                response = null;
+            }
 
 
             if (response != null)
@@ -331,6 +339,7 @@ namespace JalvoDex
                 {
                     this.Close();
                 });
+                Environment.Exit(0);
             }
             catch (Exception ex)
             {
@@ -417,12 +426,6 @@ namespace JalvoDex
                 barText.Text = "Preparing to download update...";
             });
 
-            Directory.Delete(directoryPath, true);
-            if (!Directory.Exists(directoryPath))
-            {
-                Directory.CreateDirectory(directoryPath);
-            }
-
             Dispatcher.Invoke(() =>
             {
                 loadingBar.IsIndeterminate = false;
@@ -459,16 +462,23 @@ namespace JalvoDex
                             progress = 100;
                             UpdateProgress();
                         }
+                        Directory.Delete(directoryPath, true);
+                        if (!Directory.Exists(directoryPath))
+                        {
+                            Directory.CreateDirectory(directoryPath);
+                        }
                     }
                     else
                     {
                         MessageBox.Show("Error downloading update files: " + response.ReasonPhrase, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        Environment.Exit(0);
                     }
                 }
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Error downloading update files: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                Environment.Exit(0);
             }
         }
         private void ExtractFiles()
@@ -486,6 +496,7 @@ namespace JalvoDex
             catch (Exception ex)
             {
                 MessageBox.Show($"Error extracting files: {ex.Message}");
+                Environment.Exit(0);
             }
         }
         private void ExtractUpdateFiles()
@@ -503,6 +514,7 @@ namespace JalvoDex
             catch (Exception ex)
             {
                 MessageBox.Show($"Error extracting files: {ex.Message}");
+                Environment.Exit(0);
             }
         }
         private void InstallSteps()
@@ -620,7 +632,10 @@ namespace JalvoDex
 
                     try
                     {
-                        File.Delete(appPath);
+                        if (Process.GetCurrentProcess().MainModule.FileName != appPath)
+                        {
+                            File.Delete(appPath);
+                        }
                     }
                     catch (Exception ex)
                     {
