@@ -132,7 +132,7 @@ namespace JalvoDex
                 {
                     await Task.Run(async () =>
                     {
-                        FindFiles();
+                        CreateInstallDirectory();
                         await DownloadFilesAsync();
                         ExtractFiles();
                         InstallSteps();
@@ -347,7 +347,7 @@ namespace JalvoDex
             }
         }
 
-        private void FindFiles()
+        private void CreateInstallDirectory()
         {
             if (!Directory.Exists(directoryPath))
             {
@@ -527,19 +527,19 @@ namespace JalvoDex
             try
             {
                 
-                string installDirectoryPath = Path.Combine(localAppdata, "EldatroBootstrapper.exe");
-                File.Copy(Process.GetCurrentProcess().MainModule.FileName, installDirectoryPath, true);
+                string appPath = Path.Combine(localAppdata, "EldatroBootstrapper.exe");
+                File.Copy(Process.GetCurrentProcess().MainModule.FileName, appPath, true);
 
                 CreateDesktopShortcut(
                     "Eldatro",
-                    installDirectoryPath,
+                    appPath,
                     "",
                     Path.Combine(this.directoryPath, "icons", "player.ico")
                 );
 
                 CreateDesktopShortcut(
                     "Eldatro Studio",
-                    installDirectoryPath,
+                    appPath,
                     "/studio",
                     Path.Combine(this.directoryPath, "icons", "studio.ico")
                 );
