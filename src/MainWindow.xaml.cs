@@ -306,8 +306,7 @@ namespace JalvoDex
 
                                     if (totalBytes > 0)
                                     {
-                                        int percentage = (int)((bytesRead * 100) / totalBytes);
-                                        progress = percentage;
+                                        progress = (int)((bytesRead * 100) / totalBytes);
                                         UpdateProgress();
                                     }
                                 }
@@ -396,8 +395,7 @@ namespace JalvoDex
 
                                 if (totalBytes > 0)
                                 {
-                                    int percentage = (int)((bytesRead * 100) / totalBytes);
-                                    progress = percentage;
+                                    progress = (int)((bytesRead * 100) / totalBytes);
                                     UpdateProgress();
                                 }
                             }
@@ -454,8 +452,7 @@ namespace JalvoDex
 
                                 if (totalBytes > 0)
                                 {
-                                    int percentage = (int)((bytesRead * 100) / totalBytes);
-                                    progress = percentage;
+                                    progress = (int)((bytesRead * 100) / totalBytes);
                                     UpdateProgress();
                                 }
                             }
